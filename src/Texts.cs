@@ -72,7 +72,7 @@ namespace Radio {
         /// paste and scanAgain wording is quoted inside other entries, so a change to one needs a
         /// matching change to the others.
         /// </summary>
-        public static readonly IReadOnlyList<(string, Phrase)> Page = new (string, Phrase)[] {
+        public static readonly IReadOnlyList<(string key, Phrase value)> Page = new (string, Phrase)[] {
             ("tabRecords", new Phrase("Records", "唱片")),
             ("tabRadio", new Phrase("Radio", "收音机")),
             ("popular", new Phrase("Popular", "热门")),

@@ -63,7 +63,7 @@ internal sealed partial class FmodOutput : IAudioOut
         _hasFailed = false;
         _waitedFrames = 0;
         // A running channel keeps going and simply reads the new ring.
-        if (_channel == nint.Zero)
+        if (_channel == IntPtr.Zero)
         {
             TryStart();
         }
@@ -74,19 +74,19 @@ internal sealed partial class FmodOutput : IAudioOut
         _isWanted = false;
         // From here the callback gives silence, even before the channel is stopped.
         Volatile.Write(ref _playing, null);
-        if (_channel == nint.Zero)
+        if (_channel == IntPtr.Zero)
         {
             return;
         }
         
         Fmod.Stop(_channel);
-        _channel = nint.Zero;
+        _channel = IntPtr.Zero;
     }
 
     /// <summary>Starts the channel once it can, while a song is wanted and nothing has failed.</summary>
     public void Update()
     {
-        if (_isWanted && !_hasFailed && _channel == nint.Zero)
+        if (_isWanted && !_hasFailed && _channel == IntPtr.Zero)
         {
             TryStart();
         }
@@ -112,18 +112,18 @@ internal sealed partial class FmodOutput : IAudioOut
 
         // These early returns don't call Fail here. _isWanted stays set and Update tries again on
         // a later call.
-        if (_group == nint.Zero && !TryGetGroup())
+        if (_group == IntPtr.Zero && !TryGetGroup())
         {
             return;
         }
         
         var system = CoreSystem();
-        if (system == nint.Zero)
+        if (system == IntPtr.Zero)
         {
             return;
         }
 
-        if (_sound == nint.Zero && !TryMakeSound(system))
+        if (_sound == IntPtr.Zero && !TryMakeSound(system))
         {
             return;
         }
@@ -158,11 +158,11 @@ internal sealed partial class FmodOutput : IAudioOut
     {
         var manager = ExiledToolkit.Game.GameSingleton.Existing<GameCore.HotUpdate.FmodManager>();
         // A zero handle comes back while the game's FmodManager doesn't exist.
-        return manager is null ? nint.Zero : manager._bgBus_k__BackingField.handle;
+        return manager is null ? IntPtr.Zero : manager._bgBus_k__BackingField.handle;
     }
 
     private static nint CoreSystem() =>
-        FMODUnity.RuntimeManager.IsInitialized ? FMODUnity.RuntimeManager.CoreSystem.handle : nint.Zero;
+        FMODUnity.RuntimeManager.IsInitialized ? FMODUnity.RuntimeManager.CoreSystem.handle : IntPtr.Zero;
 
     /// <summary>Fills what FMOD asked for from the playing ring, or with silence.</summary>
     [UnmanagedCallersOnly]

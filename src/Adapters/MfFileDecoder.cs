@@ -145,6 +145,6 @@ internal sealed partial class MfFileDecoder : IFileDecoder
     {
         Release(_reader);
         // Zeroing the handle keeps a second Dispose from releasing the reader again.
-        _reader = nint.Zero;
+        _reader = IntPtr.Zero;
     }
 }

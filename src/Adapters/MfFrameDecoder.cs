@@ -93,7 +93,7 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
     /// </summary>
     private void PickOutputType()
     {
-        var chosen = nint.Zero;
+        var chosen = IntPtr.Zero;
         bool isFloat = false;
 
         uint i = 0;
@@ -113,7 +113,7 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
             }
 
             // Keep the first 16-bit type in case no float one comes
-            if (chosen == nint.Zero && PcmReader.Is16Bit(type))
+            if (chosen == IntPtr.Zero && PcmReader.Is16Bit(type))
             {
                 chosen = type;
                 i++;
@@ -124,7 +124,7 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
             i++;
         }
 
-        if (chosen == nint.Zero)
+        if (chosen == IntPtr.Zero)
         {
             throw new UnsupportedAudio(_name);
         }
@@ -291,7 +291,7 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
             return;
         }
 
-        nint buffer = nint.Zero;
+        nint buffer = IntPtr.Zero;
         try
         {
             Check(ConvertToContiguousBuffer(sample, out buffer), "Reading decoded sound");
@@ -312,15 +312,15 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
         Release(_outBuffer);
         Release(_transform);
         // Zeroing the handles keeps a later Close or Start from releasing them again.
-        _inSample = _inBuffer = _outSample = _outBuffer = _transform = nint.Zero;
+        _inSample = _inBuffer = _outSample = _outBuffer = _transform = IntPtr.Zero;
         _inCapacity = 0;
 
         // The activation object is shut down before its last reference is released.
-        if (_activate != nint.Zero)
+        if (_activate != IntPtr.Zero)
         {
             ShutdownObject(_activate);
             Release(_activate);
-            _activate = nint.Zero;
+            _activate = IntPtr.Zero;
         }
     }
 

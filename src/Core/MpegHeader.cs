@@ -68,7 +68,7 @@ public static class MpegHeader {
         };
         // Channel mode 3 is mono. Stereo, joint and dual channel all count as two.
         channels = h[3] >> 6 == 3 ? 1 : 2;
-        codec = layer == 3 ? Codec.Mp3 : Codec.Mp2;
+        codec = layer == 3 ? Codec.Mp3 : Codec.MpegLayer12;
         // A frame must hold at least its own header, or the splitter would not move forward past
         // it.
         return length >= 4;

@@ -244,9 +244,9 @@ namespace Radio.Core {
         }
 
         private void CheckIsAudio(FrameSplitter splitter, TsDemux demux) {
-            if (demux != null && demux.Audio == TsAudio.Unsupported)
+            if (demux != null && demux.Audio == TsAudio.NoDecoder)
                 throw new UnsupportedAudio(TsName(demux.StreamType));
-            if (demux != null && demux.Audio == TsAudio.None)
+            if (demux != null && demux.Audio == TsAudio.NoAudio)
                 throw new NotAStream("the stream has no sound");
             // Applies only until the splitter locks onto frames and before anything has played.
             if (!splitter.IsLocked && !_hasPlayedThisConnection && splitter.SkippedBytes > MaxSkippedBeforeGivingUp)

@@ -1,0 +1,1 @@
+/* PLACEHOLDER: stand-in not written yet */
