@@ -44,12 +44,3 @@ internal sealed class RadioLoop(RadioSession session, RadioPage page, FmodOutput
     public void OnPageMessage(string message) => throw new NotImplementedException();
 }
 
-internal sealed class RadioTicker : UnityEngine.MonoBehaviour
-{
-    public static RadioLoop? Loop { get; set; }
-}
-
-internal static class RadioHooks
-{
-    public static void Install(PatchKit patches, RadioSession session, MusicHold holdMusic) { }
-}

@@ -80,3 +80,19 @@ namespace GameCore.HotUpdate
         public static void GrantTrackFinishMorale() => Console.WriteLine("game: morale given for music");
     }
 }
+
+namespace GameCore.HotUpdate
+{
+    /// <summary>The record player's screen, open while the player stands at one.</summary>
+    public sealed class MusicPlayerWindow
+    {
+        public static MusicPlayerWindow Instance { get; } = new();
+
+        /// <summary>The record player whose screen is open, or null.</summary>
+        public long? OpenId { get; private set; }
+
+        public void Open(long furnitureId) => OpenId = furnitureId;
+
+        public void Close() => OpenId = null;
+    }
+}
