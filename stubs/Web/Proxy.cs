@@ -33,6 +33,7 @@ internal sealed class Reply
     public static string Reason(int status) => status switch
     {
         200 => "OK",
+        206 => "Partial Content",
         302 => "Found",
         400 => "Bad Request",
         403 => "Forbidden",
@@ -50,13 +51,13 @@ internal sealed class Proxy
     private const int MaxHead = 16 * 1024;
     private readonly Authority _authority;
     private readonly Sites _sites;
-    private readonly bool _firstServerDown;
+    private readonly int _serversDown;
 
-    public Proxy(Authority authority, Sites sites, bool firstServerDown)
+    public Proxy(Authority authority, Sites sites, int serversDown)
     {
         _authority = authority;
         _sites = sites;
-        _firstServerDown = firstServerDown;
+        _serversDown = serversDown;
     }
 
     /// <summary>One client connection: one CONNECT tunnel or one plain request, then closed.</summary>
@@ -123,12 +124,16 @@ internal sealed class Proxy
             {
                 // The listener left; nothing more to do.
             }
+            catch (Exception e)
+            {
+                Console.WriteLine($"web: error {e.GetType().Name}: {e.Message}");
+            }
         }
     }
 
     /// <summary>
     /// False (after answering as a proxy would) when the host cannot be reached: the dead station
-    /// times out, a switched-off directory server and unknown hosts fail.
+    /// times out, directory servers switched off and unknown hosts fail.
     /// </summary>
     private async Task<bool> Reachable(Stream stream, string method, string target, string host)
     {
@@ -138,7 +143,7 @@ internal sealed class Proxy
             await Task.Delay(TimeSpan.FromSeconds(3));
             status = 504;
         }
-        else if (_firstServerDown && host.Equals(Api.Hosts[0], StringComparison.OrdinalIgnoreCase))
+        else if (Api.Hosts.Take(_serversDown).Contains(host, StringComparer.OrdinalIgnoreCase))
         {
             status = 503;
         }
@@ -163,8 +168,32 @@ internal sealed class Proxy
         Reply reply = method is "GET" or "HEAD"
             ? _sites.Answer(new Request(method, host, path, query, headers))
             : Reply.Of(405);
+        if (reply.Status == 200 && reply.Live is null && reply.Framing == Framing.Length
+            && headers.TryGetValue("Range", out string? range))
+        {
+            Slice(reply, range);
+        }
         Log(method, host + target, reply.Status);
         await Write(stream, method, reply);
+    }
+
+    /// <summary>A "bytes=FROM-[TO]" range of a whole body becomes a 206 with just that part.</summary>
+    private static void Slice(Reply reply, string range)
+    {
+        string[] ends = range.StartsWith("bytes=", StringComparison.Ordinal) ? range[6..].Split('-') : Array.Empty<string>();
+        int length = reply.Body.Length;
+        if (ends.Length != 2 || !int.TryParse(ends[0], out int from) || from >= length)
+        {
+            return;
+        }
+        int to = int.TryParse(ends[1], out int last) ? Math.Min(last, length - 1) : length - 1;
+        if (to < from)
+        {
+            return;
+        }
+        reply.Status = 206;
+        reply.Body = reply.Body[from..(to + 1)];
+        reply.Headers.Add($"Content-Range: bytes {from}-{to}/{length}");
     }
 
     private static async Task Write(Stream stream, string method, Reply reply)

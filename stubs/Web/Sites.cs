@@ -53,7 +53,7 @@ internal sealed class Sites
             ("hls.radio.test", "/key.bin") => Reply.Bytes("application/octet-stream", _media.Key),
             ("hls.radio.test", _) when request.Path.StartsWith("/seg/") => Segment(request.Path, _media.Segments),
             ("hls.radio.test", _) when request.Path.StartsWith("/lock/") => Segment(request.Path, _media.Locked),
-            ("ogg.radio.test", "/tone.ogg") => Reply.Bytes("audio/ogg", _media.Ogg),
+            ("ogg.radio.test", "/tone.ogg") => new Reply { Type = "audio/ogg", Body = _media.Ogg, Headers = { "Accept-Ranges: bytes" } },
             ("page.radio.test", _) => Reply.Text(200, "text/html; charset=utf-8",
                 "<!DOCTYPE html>\n<html><head><title>Radio Page</title></head>\n" +
                 "<body><h1>Radio Page</h1><p>Listen on our website!</p></body></html>\n"),
