@@ -113,6 +113,32 @@ internal sealed partial class MfFileDecoder : IFileDecoder
         }
     }
     
+    /// <summary>The next sample the reader decodes, sent on; false at the end of the song.</summary>
+    public bool Read(IPcmSink output)
+    {
+        while (true)
+        {
+            Check(ReadSample(_reader, out uint flags, out nint sample), "Reading the song");
+            if ((flags & 0x20) != 0) ReadType(); // MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED
+            if (sample != IntPtr.Zero)
+            {
+                try
+                {
+                    Send(sample, output);
+                }
+                finally
+                {
+                    Release(sample);
+                }
+
+                return true;
+            }
+
+            // Without a sample and not at the end, the reader only marked a gap: read on.
+            if ((flags & 0x2) != 0) return false; // MF_SOURCE_READERF_ENDOFSTREAM
+        }
+    }
+
     /// <summary>Turn a buffer into the sound to be sent out frame by frame.</summary>
     private void Send(nint sample, IPcmSink output)
     {

@@ -245,6 +245,39 @@ internal sealed partial class MfFrameDecoder : IFrameDecoder
         _badFrames = 0;
     }
 
+    /// <summary>The first decoder transform that takes the format, in _activate and _transform.</summary>
+    private bool TryOpenDecoder(FrameFormat format)
+    {
+        nint type = InputType(format);
+        try
+        {
+            // Every activation object found is ours to release; only the one that took the type is kept.
+            foreach (nint activate in FindDecoders(Subtype(format.Codec)))
+            {
+                if (_transform == IntPtr.Zero && ActivateObject(activate, out nint transform) >= 0)
+                {
+                    if (SetInputType(transform, type) >= 0)
+                    {
+                        _activate = activate;
+                        _transform = transform;
+                        continue;
+                    }
+
+                    Release(transform);
+                    ShutdownObject(activate);
+                }
+
+                Release(activate);
+            }
+
+            return _transform != IntPtr.Zero;
+        }
+        finally
+        {
+            Release(type);
+        }
+    }
+
     private void FillInput(ReadOnlySpan<byte> frame)
     {
         // The input buffer only grows, to at least 4096 bytes. For example, a 600-byte first frame
