@@ -1165,10 +1165,10 @@ namespace Radio.Core
             // StopRadio leaves _status alone, so the failure status is set after it and stays
             // shown.
             StopRadio(switchOff: true, restoreMusic: true);
-            // Only what this command meant in particular goes with the stop's
-            // message; a fault of a server, or one that had nothing to say about
-            // itself, is told in general words.
-            var particular = why is Trouble.NotAStream or Trouble.NoSongs ? detail : "";
+            // Only the troubles whose words name a particular (the format that
+            // can't be played, the status the station refused with) get the detail;
+            // the others are told in general words.
+            var particular = why is Trouble.Unsupported or Trouble.Refused ? detail : "";
             _status = new StatusLine(StatusKey(why), particular, Tone.Bad);
             Toast(Texts.StoppedBecause, true, name, Texts.For(why).Say(_page.IsChinese, particular));
         }
