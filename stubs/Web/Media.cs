@@ -25,6 +25,7 @@ internal sealed class Media
         Mp3 = Make(dir, "live.mp3", 440, 16, "-c:a", "libmp3lame", "-b:a", "128k", "-write_xing", "0", "-id3v2_version", "0");
         Aac = Make(dir, "live.aac", 550, 12, "-c:a", "aac", "-b:a", "96k", "-f", "adts");
         Ogg = Make(dir, "tone.ogg", 880, 10, "-c:a", "libvorbis", "-q:a", "3");
+        Flac = Make(dir, "tone.flac", 770, 10, "-c:a", "flac");
         Segments = MakeSegments(dir, "seg", 660, "-c:a", "aac", "-b:a", "96k");
         Key = RandomNumberGenerator.GetBytes(16);
         Iv = RandomNumberGenerator.GetBytes(16);
@@ -38,6 +39,7 @@ internal sealed class Media
     public byte[] Mp3 { get; }
     public byte[] Aac { get; }
     public byte[] Ogg { get; }
+    public byte[] Flac { get; }
     /// <summary>MPEG-TS with AAC, about <see cref="SegmentSeconds"/> each, played in a loop.</summary>
     public byte[][] Segments { get; }
     /// <summary>MPEG-TS with MP3, AES-128-CBC encrypted with <see cref="Key"/> and <see cref="Iv"/>.</summary>

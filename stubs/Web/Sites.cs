@@ -54,6 +54,7 @@ internal sealed class Sites
             ("hls.radio.test", _) when request.Path.StartsWith("/seg/") => Segment(request.Path, _media.Segments),
             ("hls.radio.test", _) when request.Path.StartsWith("/lock/") => Segment(request.Path, _media.Locked),
             ("ogg.radio.test", "/tone.ogg") => new Reply { Type = "audio/ogg", Body = _media.Ogg, Headers = { "Accept-Ranges: bytes" } },
+            ("ogg.radio.test", "/tone.flac") => new Reply { Type = "audio/flac", Body = _media.Flac, Headers = { "Accept-Ranges: bytes" } },
             ("page.radio.test", _) => Reply.Text(200, "text/html; charset=utf-8",
                 "<!DOCTYPE html>\n<html><head><title>Radio Page</title></head>\n" +
                 "<body><h1>Radio Page</h1><p>Listen on our website!</p></body></html>\n"),
