@@ -43,6 +43,22 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The first live component of type <typeparamref name="T"/>, or null.</summary>
+        public static T? FindObjectOfType<T>() where T : MonoBehaviour => Snapshot().OfType<T>().FirstOrDefault();
+
+        /// <summary>Destroys one component, calling its OnDestroy.</summary>
+        public static void Destroy(MonoBehaviour component)
+        {
+            lock (Live)
+            {
+                if (!Live.Remove(component))
+                {
+                    return;
+                }
+            }
+            component.Call("OnDestroy");
+        }
+
         private static MonoBehaviour[] Snapshot()
         {
             lock (Live)
@@ -51,8 +67,18 @@ namespace UnityEngine
             }
         }
 
-        private void Call(string name) =>
-            GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
+        /// <summary>As in Unity, an exception thrown by a component is logged and the game goes on.</summary>
+        private void Call(string name)
+        {
+            try
+            {
+                GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
+            }
+            catch (TargetInvocationException ex)
+            {
+                Console.WriteLine($"[Error  :     Unity] {GetType().Name}.{name}: {ex.InnerException}");
+            }
+        }
     }
 
     /// <summary>The game's clock, in seconds since the start, set by the frame loop.</summary>
