@@ -76,4 +76,26 @@ public class GameTests(GameFixture game)
         Assert.Contains("tone.wav", resume);
         game.Plugins.OfType<Plugin>().Single().AddComponent<RadioTicker>();
     }
+
+    [Fact]
+    public void WithoutFmodTheRadioStopsWithAToast()
+    {
+        // Its own game process, since this one has FMOD loaded.
+        string repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        string dir = Directory.CreateTempSubdirectory("radio-nofmod").FullName;
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string arg in new[] { Path.Combine(repo, "stubs/Game/bin/Debug/net6.0/Game.dll"), "--dir", dir, "--native", Native.Folder, "--no-fmod",
+                     "--plugin", Path.Combine(repo, "stubs/ExiledToolkit/bin/Debug/net6.0/ExiledToolkit.dll"), "--plugin", Path.Combine(repo, "src/bin/Debug/net6.0/Radio.dll") })
+        {
+            start.ArgumentList.Add(arg);
+        }
+        start.Environment["SCREEN_PORT"] = "0";
+        using var process = System.Diagnostics.Process.Start(start)!;
+        process.StandardInput.Write("load a\nat 101\npage slmod|radio|url|http://127.0.0.1:9/\nwait 1\nquit\n");
+        process.StandardInput.Close();
+        string printed = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Contains("toast: [Radio] " + Texts.Failed.English, printed);
+        Directory.Delete(dir, true);
+    }
 }
