@@ -154,11 +154,14 @@ public sealed class RadioBrowser
     private async Task<string> Fetch(string pathAndQuery, CancellationToken cancel)
     {
         Exception? last = null;
+        // Read once, so a fetch running beside this one that moves _server doesn't shift this
+        // one's order.
+        int first = Volatile.Read(ref _server);
         for (int i = 0; i < Servers.Length; i++)
         {
             // Starts at the last good server and wraps around, e.g. with _server 1 it tries 1, 2,
             // then 0.
-            int server = (Volatile.Read(ref _server) + i) % Servers.Length;
+            int server = (first + i) % Servers.Length;
             try
             {
                 string result = await _fetch(new Uri("https://" + Servers[server] + pathAndQuery), cancel)

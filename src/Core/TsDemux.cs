@@ -77,6 +77,7 @@ public sealed class TsDemux : IByteSink
         _pmtPid = -1;
         _audioPid = -1;
         Audio = TsAudio.Unknown;
+        StreamType = 0;
     }
 
     public void Bytes(ReadOnlySpan<byte> data)
