@@ -120,7 +120,7 @@ public sealed class GameFixture : IDisposable
     }
 
     /// <summary>A mono 16-bit WAV of a 440 Hz tone at half scale.</summary>
-    private static void WriteTone(string path, int seconds)
+    internal static void WriteTone(string path, int seconds)
     {
         const int Rate = 22050;
         using var writer = new BinaryWriter(File.Create(path));

@@ -160,8 +160,8 @@ public sealed class SessionTests(GameFixture game) : IDisposable
     {
         string folder = Path.Combine(_dir, "short");
         Directory.CreateDirectory(folder);
-        WriteTone(Path.Combine(folder, "a.wav"));
-        WriteTone(Path.Combine(folder, "b.wav"));
+        GameFixture.WriteTone(Path.Combine(folder, "a.wav"), 1);
+        GameFixture.WriteTone(Path.Combine(folder, "b.wav"), 1);
         try
         {
             game.Do("set General.MusicFolder " + folder);
@@ -214,20 +214,6 @@ public sealed class SessionTests(GameFixture game) : IDisposable
         string tag = query.Contains("topclick") ? "Popular" : query.Contains("/CN") ? "China" : Regex.Match(query, "(language|name)=(\\w+)").Groups[2].Value;
         return Task.FromResult(tag == "zzz" ? "[]"
             : $"[{{\"stationuuid\":\"id-{tag}\",\"name\":\"{tag} FM\",\"url\":\"http://{tag}.test/live\",\"codec\":\"MP3\"}}]");
-    }
-
-    /// <summary>A mono 16-bit WAV of one second of a 440 Hz tone.</summary>
-    private static void WriteTone(string path)
-    {
-        const int Rate = 8000;
-        using var writer = new BinaryWriter(File.Create(path));
-        writer.Write("RIFF"u8); writer.Write(36 + Rate * 2); writer.Write("WAVEfmt "u8);
-        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(Rate); writer.Write(Rate * 2); writer.Write((short)2); writer.Write((short)16);
-        writer.Write("data"u8); writer.Write(Rate * 2);
-        for (int i = 0; i < Rate; i++)
-        {
-            writer.Write((short)(16384 * Math.Sin(2 * Math.PI * 440 * i / Rate)));
-        }
     }
 
     /// <summary>
