@@ -39,17 +39,17 @@ internal sealed class ChunkedStream : ReadOnlyStream
         }
         // Reads at most the rest of the chunk, so the next size line is never handed out as data.
         // The int cast holds because count is an int.
-        int count2 = _source.Read(buffer, offset, (int)Math.Min(count, _left));
-        if (count2 <= 0)
+        int read = _source.Read(buffer, offset, (int)Math.Min(count, _left));
+        if (read <= 0)
         {
             throw new IOException("the connection closed inside a chunk");
         }
-        _left -= count2;
+        _left -= read;
         if (_left == 0)
         {
             SkipLine(); // the CRLF that closes the chunk
         }
-        return count2;
+        return read;
     }
 
     /// <summary>

@@ -32,13 +32,13 @@ internal sealed class LimitedStream : ReadOnlyStream
         }
         // Never asks for more than is left, so bytes past the promised length stay unread on the
         // connection.
-        int count2 = _inner.Read(buffer, offset, (int)Math.Min(count, _left));
-        if (count2 <= 0)
+        int read = _inner.Read(buffer, offset, (int)Math.Min(count, _left));
+        if (read <= 0)
         {
             throw new IOException("the connection closed before the whole answer arrived");
         }
-        _left -= count2;
-        return count2;
+        _left -= read;
+        return read;
     }
 
     protected override void Dispose(bool disposing)

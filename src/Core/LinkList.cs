@@ -4,9 +4,9 @@ public static class LinkList
 {
     public static Uri FirstLink(string text, Uri baseUri)
     {
-        foreach (string source in Hls.Lines(text))
+        foreach (string raw in Hls.Lines(text))
         {
-            string line = source.Trim();
+            string line = raw.Trim();
             // Skips blanks, comment or tag lines, and ini section headers.
             if (line.Length == 0 || line[0] is '#' or '[')
                 continue;

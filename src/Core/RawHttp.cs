@@ -130,11 +130,11 @@ public static class RawHttp
         // total is shared by the status line and every header line, so the 64 KiB cap covers the
         // whole head, line endings included.
         int total = 0;
-        string status = source.ReadLine(ref total, MaxHeaderBytes)
+        string statusLine = source.ReadLine(ref total, MaxHeaderBytes)
             ?? throw new HttpFailure(0, "the server closed the connection without answering");
         // Splitting into at most three parts keeps a reason phrase with spaces intact. ICY is
         // accepted beside HTTP/ as the protocol token.
-        string[] parts = status.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = statusLine.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 2 || (!parts[0].StartsWith("HTTP/", StringComparison.Ordinal) && parts[0] != "ICY") ||
             !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out int code)) {
             throw new HttpFailure(0, "the server did not answer with HTTP");

@@ -11,13 +11,13 @@ public static class Sniff
         var path = url.AbsolutePath.ToLowerInvariant();
 
         // Skip the byte order mark
-        ReadOnlySpan<byte> bom = 
+        ReadOnlySpan<byte> afterBom = 
             head.Length >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF 
                 ? head[3..]
                 : head;
         
         // Body may not be utf-8 but ascii is good enough for this stuff.
-        string start = Encoding.ASCII.GetString(bom[..Math.Min(bom.Length, 512)])
+        string start = Encoding.ASCII.GetString(afterBom[..Math.Min(afterBom.Length, 512)])
             .TrimStart(' ', '\r', '\n', '\t');
         
         // Tested on the raw head before any text check, so a binary TS body is never read as text.
