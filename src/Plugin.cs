@@ -16,7 +16,7 @@ namespace Radio {
     ///   music folder, through the record player.
     /// </summary>
     [BepInPlugin(Guid, "Radio", Version)]
-    [BepInDependency(ToolkitGuid, ">=0.19.0")]
+    [BepInDependency(ToolkitGuid, ToolkitVersion)]
     public sealed class Plugin : BasePlugin {
         /// <summary>
         /// Written into the log's start line, so a log sent with a report shows which build wrote
