@@ -40,7 +40,7 @@ public sealed class FilePlayer : IPlayback {
         _open = open;
         // The ring exists from construction, before Start, so the caller can read it right away.
         Ring = new SampleRing(BufferSeconds, PrebufferSeconds);
-        _resampler = new Resampler(new StereoWriter(WriteToRing));
+        _resampler = new Resampler(WriteToRing);
     }
 
     public SampleRing Ring { get; }

@@ -31,7 +31,7 @@ public sealed class MoraleClock
         // No sensible config should give us near-instant grants;
         // this is just a basic safety.
         long grantAt = (long)(Math.Max(1.0, minutesPerGrant) * 60.0 *
-                              48000.0);
+                              SampleRing.Rate);
         if (_counted < grantAt)
             return false;
         

@@ -43,7 +43,7 @@ namespace Radio.Core
         /// <summary>
         /// long.MinValue marks that no record player is meant.
         /// </summary>
-        public const long NoPlayer = -9223372036854775808L;
+        public const long NoPlayer = long.MinValue;
         public const int MaxPasteLength = 2048;
 
         /// <summary>How long the link lookup is given. Past it the station plays from
@@ -98,15 +98,15 @@ namespace Radio.Core
         // page shows.
         private bool _isScreenOpen;
         private long _screenPlayerId = NoPlayer;
-        private ListView _list = new(Tab.Popular, false, "", "", "", "", "[]");
+        private ListView _list = new(Tab.Popular, false, "", "", "", "", ListView.NoRows);
         private bool _hasList;
         private Task<LoadedRows>? _listTask;
-        private System.Threading.CancellationTokenSource? _listCancel;
+        private CancellationTokenSource? _listCancel;
         private IReadOnlyList<Station> _rows = Array.Empty<Station>();
 
         private MusicList? _music;
         private Task<MusicList>? _scanTask;
-        private System.Threading.CancellationTokenSource? _scanCancel;
+        private CancellationTokenSource? _scanCancel;
 
         private int _favoritesVersion;
         private int _sentFavoritesVersion = -1;
@@ -498,10 +498,10 @@ namespace Radio.Core
             // typed.
             if (tab == Tab.Search && query.Trim().Length == 0)
             {
-                _list = new ListView(tab, false, query, "typeToSearch", "", "", "[]");
+                _list = new ListView(tab, false, query, "typeToSearch", "", "", ListView.NoRows);
                 return;
             }
-            _list = new ListView(tab, true, query, "loading", "", "", "[]");
+            _list = new ListView(tab, true, query, "loading", "", "", ListView.NoRows);
             _listCancel = new CancellationTokenSource();
             _listTask = LoadRows(ListOf(tab), query, _listCancel.Token);
         }
@@ -560,7 +560,7 @@ namespace Radio.Core
                 _list = MusicView(_music);
                 return;
             }
-            _list = new ListView(Tab.Music, true, "", "scanning", "", _settings.MusicFolder, "[]");
+            _list = new ListView(Tab.Music, true, "", "scanning", "", _settings.MusicFolder, ListView.NoRows);
             // A scan already running, such as one started by WaitForSong, is reused instead of
             // started again.
             if (_scanTask is null)
@@ -588,7 +588,7 @@ namespace Radio.Core
                 _log("Couldn't read the music folder " + _settings.MusicFolder + ": " + ProblemOf(task));
                 // A failed scan counts as an empty folder. It is not retried until Scan is pressed
                 // or the folder setting changes.
-                _music = new MusicList(_settings.MusicFolder, Array.Empty<string>(), Array.Empty<string>(), "[]");
+                _music = new MusicList(_settings.MusicFolder, Array.Empty<string>(), Array.Empty<string>(), ListView.NoRows);
             }
             if (_list.Tab == Tab.Music)
             {
@@ -749,10 +749,9 @@ namespace Radio.Core
                     break;
 
                 case Source.OfFolder folder:
-                    var music = folder.Music;
                     _song = folder.First;
                     _status = Playing;
-                    Play(_maker.Songs(music.Paths, folder.First));
+                    Play(_maker.Songs(folder.Music.Paths, folder.First));
                     break;
             }
         }
@@ -1359,10 +1358,10 @@ namespace Radio.Core
             return _source switch
             {
                 Source.OfStation { Station: var station } =>
-                    new NowView(true, isHere, "station", station.Id, -1, station.Name,
+                    new NowView(true, isHere, NowView.StationKind, station.Id, -1, station.Name,
                         _title, _status, _settings.Volume, false),
                 Source.OfFolder { Music: var music } =>
-                    new NowView(true, isHere, "folder", "", _song, SongName(music),
+                    new NowView(true, isHere, NowView.FolderKind, "", _song, SongName(music),
                         "", _status, _settings.Volume, music.Paths.Count > 1),
                 _ => NowView.Off(_settings.Volume, _status),
             };
@@ -1420,7 +1419,7 @@ namespace Radio.Core
             if (count == 0)
             {
                 // An empty folder shows its path both in the note and as the folder.
-                return new ListView(Tab.Music, false, "", "noSongsIn", music.Folder, music.Folder, "[]");
+                return new ListView(Tab.Music, false, "", "noSongsIn", music.Folder, music.Folder, ListView.NoRows);
             }
             return new ListView(Tab.Music, false, "", "songsIn",
                 count.ToString(CultureInfo.InvariantCulture), music.Folder, music.RowsJson);

@@ -42,7 +42,7 @@ namespace Radio.Core {
             _link = link;
             _tools = tools;
             Ring = new SampleRing(BufferSeconds, PrebufferSeconds);
-            _resampler = new Resampler(new StereoWriter(WriteToRing));
+            _resampler = new Resampler(WriteToRing);
         }
 
         public SampleRing Ring { get; }
